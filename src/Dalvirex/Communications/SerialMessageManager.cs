@@ -31,7 +31,7 @@ namespace Dalvirex.Communications
         private CommandResponse rsp;
         private static SerialPortManager serialPortManager;
         private readonly object modemLock = new object();
-        private SemaphoreSlim signal = new SemaphoreSlim(1, 1);
+        private SemaphoreSlim signal = new SemaphoreSlim(0, 1);
 
         public SerialMessageManager()
         {
