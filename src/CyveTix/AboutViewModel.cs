@@ -168,9 +168,9 @@ namespace CyveTix
 
         public void NavigateToHomePage()
         {
-            // On .NET Framework, ProcessStartInfo uses the shell by default, so a URL opens in the
-            // default handler.
-            Process.Start(new ProcessStartInfo(Hyperlink));
+            // Only the shell opens a URL in the default handler, and on .NET ProcessStartInfo does
+            // not use it by default.
+            Process.Start(new ProcessStartInfo(Hyperlink) { UseShellExecute = true });
         }
 
         // - data members
