@@ -61,7 +61,7 @@ namespace System.Management
     }
 
     /// <summary>
-    /// One Win32_PnPEntity row: its Caption, and ConfigManagerErrorCode 0 (working).
+    /// One Win32_PnPEntity row, of which Dalvirex reads the Caption.
     /// </summary>
     public class ManagementObject
     {
@@ -69,7 +69,6 @@ namespace System.Management
         internal ManagementObject(string caption)
         {
             properties["Caption"] = caption;
-            properties["ConfigManagerErrorCode"] = 0u;
         }
 
         // - properties
