@@ -17,6 +17,8 @@ namespace Tests
         public async Task FindsExchangesWithAndLosesTheDevice()
         {
             string table = Path.GetTempFileName();
+            // A USB composite parent: it matches the name but has no COM port.
+            File.WriteAllText(table, "Test's Modem\n");
             Environment.SetEnvironmentVariable("WMI_PNP_ENTITIES", table);
             using var device = new PtyDevice("COM42");
             var changes = new BlockingCollection<string>();
@@ -26,9 +28,16 @@ namespace Tests
             manager.ResponseReceivedEvent += (object sender, Dalvirex.AtCommandManager.ResponseEventArgs eventArgs) => { responses.Add(eventArgs.Response.response); };
             try
             {
-                File.WriteAllText(table, "Test's Modem (COM42)\n");
+                manager.CheckSerialPort();
+                Assert.False(manager.IsDeviceConnected);
+                Assert.True(changes.TryTake(out _, 0));
+
+                File.AppendAllText(table, "Test's Modem (COM42)\n");
                 Assert.True(changes.TryTake(out string connected, 5000));
                 Assert.Equal("CONNECTED", connected);
+                // A change to another device checks again while the port is open.
+                manager.CheckSerialPort();
+                Assert.True(changes.TryTake(out _, 0));
 
                 var reply = manager.SerialMessageManager.SendCommand("AT\r");
                 device.ReadUntil('\r');
@@ -38,8 +47,9 @@ namespace Tests
                 Assert.Equal("AT\rOK\r", response.response);
                 Assert.True(responses.TryTake(out string raised, 1000));
                 Assert.Equal("AT\rOK\r", raised);
+                Assert.False(responses.TryTake(out raised, 200));
 
-                File.WriteAllText(table, "");
+                File.WriteAllText(table, "Test's Modem\n");
                 Assert.True(changes.TryTake(out string disconnected, 5000));
                 Assert.Equal("DISCONNECTED", disconnected);
             }

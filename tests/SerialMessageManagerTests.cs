@@ -48,6 +48,12 @@ namespace Tests
             var exception = await Assert.ThrowsAnyAsync<Exception>(() => manager.SendCommand("AT\r", "OK", 500));
             Assert.Equal("CommunicationTimeoutException", exception.GetType().Name);
             Assert.True(watch.ElapsedMilliseconds >= 500);
+
+            // The reply that comes late is not handed to the next command.
+            device.ReadUntil('\r');
+            device.Write("AT\r\nOK\r\n");
+            Thread.Sleep(300);
+            Assert.Equal("AT+CSQ\r+CSQ: 17,99\rOK\r", (await Exchange("AT+CSQ\r", "AT+CSQ\r\n+CSQ: 17,99\r\nOK\r\n")).response);
         }
 
         [Fact]
@@ -55,11 +61,11 @@ namespace Tests
         {
             var reply = manager.SendCommand("AT+CSQ\r");
             device.ReadUntil('\r');
-            device.Write("+CSQ: 2");
+            device.Write("AT+CSQ\r\n+CSQ: 2");
             Thread.Sleep(300);
             device.Write("5,99\r\n\r\nOK\r\n");
 
-            Assert.Equal("+CSQ: 25,99\rOK\r", (await reply).response);
+            Assert.Equal("AT+CSQ\r+CSQ: 25,99\rOK\r", (await reply).response);
         }
 
         [Fact]

@@ -69,23 +69,26 @@ namespace Dalvirex.AtCommandManager
             rxStopEvt = new ManualResetEvent(false);
             incompleteResponseTimer = new Timer();
             incompleteResponseTimer.Interval = 3000;
-            incompleteResponseTimer.Elapsed += (object sender, ElapsedEventArgs eventArgs) => { HandleIncompleteResponseEvent(); };
+            incompleteResponseTimer.Elapsed += HandleIncompleteResponseEvent;
             CreateAndStartRxThread();
         }
 
         public void Stop()
         {
-            // The timer is stopped before the thread so that an elapsed tick cannot start a new
-            // receive thread after StopRxThread returns.
-            if (incompleteResponseTimer != null)
+            // The thread is stopped before the timer is disposed, since the parser starts the timer.
+            // The lock keeps an elapsed tick from starting a new receive thread after Stop returns.
+            lock (rxThreadLock)
             {
-                incompleteResponseTimer.Stop();
-                incompleteResponseTimer.Elapsed -= (object sender, ElapsedEventArgs eventArgs) => { HandleIncompleteResponseEvent(); };
-                incompleteResponseTimer.Close();
-                incompleteResponseTimer.Dispose();
+                StopRxThread();
+
+                if (incompleteResponseTimer != null)
+                {
+                    incompleteResponseTimer.Stop();
+                    incompleteResponseTimer.Elapsed -= HandleIncompleteResponseEvent;
+                    incompleteResponseTimer.Close();
+                    incompleteResponseTimer.Dispose();
+                }
             }
-            
-            StopRxThread();
         }
 
         protected void EnqueueRxPacket(byte[] data)
@@ -240,15 +243,18 @@ namespace Dalvirex.AtCommandManager
                         if (rxQue.Count == 0)
                         {
                             // A response is reported only once the queue runs dry, so text that
-                            // follows the token in the same burst is still appended first. The
+                            // follows the token in the same burst is still appended first. Text
+                            // without a token yet is kept for the chunks still to come. The
                             // same rsp object is reset right after the event, so handlers must
                             // copy its fields rather than keep the reference.
                             if (rsp.match || rsp.error)
+                            {
                                 OnResponseEvent(rsp);
 
-                            rsp.match = false;
-                            rsp.error = false;
-                            rsp.response = null;
+                                rsp.match = false;
+                                rsp.error = false;
+                                rsp.response = null;
+                            }
                             dataReady.WaitOne();
                         }
                         // If the dequeue fails, the state stays kGetSerialData and the next pass
@@ -376,17 +382,25 @@ namespace Dalvirex.AtCommandManager
             rxThread.Start();
         }
 
-        private void HandleIncompleteResponseEvent()
+        private void HandleIncompleteResponseEvent(object sender, ElapsedEventArgs eventArgs)
         {
             // This runs on a timer thread. The timer auto-resets by default, so it is stopped to
-            // avoid restarting every 3000 ms.
-            incompleteResponseTimer.Stop();
-            CreateAndStartRxThread();
+            // avoid restarting every 3000 ms. A tick still under way when the parser or Stop
+            // stopped the timer does nothing.
+            lock (rxThreadLock)
+            {
+                if (!((Timer)sender).Enabled)
+                    return;
+
+                incompleteResponseTimer.Stop();
+                CreateAndStartRxThread();
+            }
         }
 
         // - data members
         private Timer incompleteResponseTimer;
         private Thread rxThread;
+        private readonly object rxThreadLock = new object();
         /// <summary>
         /// dataReady is auto-reset, so each Set releases one wait. rxQue is concurrent because the
         /// serial event thread enqueues while the receive thread dequeues.

@@ -72,10 +72,14 @@ namespace Dalvirex.Communications
             // one's port is used.
             foreach (ManagementObject mgmtObject in mgmtObjCollection)
             {
+                // A matching device without a COM port, such as a USB composite parent, is passed
+                // over.
+                if (!mgmtObject["Caption"].ToString().Contains("(COM"))
+                    continue;
+
                 IsDeviceConnected = true;
                 comPort = mgmtObject["Caption"].ToString();
-                // "Some Device (COM5)" gives "COM5". A matching caption without "(COM" makes
-                // Substring throw, and this line is outside the try block.
+                // "Some Device (COM5)" gives "COM5".
                 comPort = comPort.Substring(comPort.LastIndexOf("(COM")).Replace("(", string.Empty).Replace(")", string.Empty);
 
             }
@@ -85,24 +89,30 @@ namespace Dalvirex.Communications
             {
                 try
                 {
-                    SerialMessageManager.ResponseReceivedEvent += (object sender, ResponseEventArgs eventArgs) => { HandleResponseReceivedEvent(eventArgs); };
+                    // A check while the port is open, after a change to another device, subscribes
+                    // the handler once and closes the port before opening it again.
+                    SerialMessageManager.ResponseReceivedEvent -= HandleResponseReceivedEvent;
+                    SerialMessageManager.ResponseReceivedEvent += HandleResponseReceivedEvent;
+                    SerialMessageManager.Close();
                     SerialMessageManager.Open(comPort);
                     OnSerialPortChangeEvent(new SerialPortChangeEventArgs("CONNECTED"));
                 }
                 // wait for OS to release ownership of serial port if a device has been attached
                 catch (UnauthorizedAccessException uae)
                 {
+                    IsDeviceConnected = false;
                     OnSerialPortChangeEvent(new SerialPortChangeEventArgs("DISCONNECTED"));
                     logger.Error(uae.ToString());
                 }
                 catch(Exception e)
                 {
+                    IsDeviceConnected = false;
                     logger.Error(e.ToString());
                 }
             }
             else
             {
-                SerialMessageManager.ResponseReceivedEvent -= (object sender, ResponseEventArgs eventArgs) => { HandleResponseReceivedEvent(eventArgs); };
+                SerialMessageManager.ResponseReceivedEvent -= HandleResponseReceivedEvent;
                 SerialMessageManager.Close();
                 OnSerialPortChangeEvent(new SerialPortChangeEventArgs("DISCONNECTED"));
             }
@@ -121,7 +131,7 @@ namespace Dalvirex.Communications
         }
 
         // - private methods
-        private void HandleResponseReceivedEvent(ResponseEventArgs eventArgs)
+        private void HandleResponseReceivedEvent(object sender, ResponseEventArgs eventArgs)
         {
             var args = new ResponseEventArgs(eventArgs.Response);
 
@@ -138,10 +148,16 @@ namespace Dalvirex.Communications
         private void HandleDeviceChangeEvent(EventArrivedEventArgs eventArgs)
         {
             // The watcher is stopped during the check so further change events cannot run a second
-            // check at the same time.
+            // check at the same time. It is started again even when the check throws.
             EventWatcher.Stop();
-            CheckSerialPort();
-            EventWatcher.Start();
+            try
+            {
+                CheckSerialPort();
+            }
+            finally
+            {
+                EventWatcher.Start();
+            }
         }
 
         private void MonitorDeviceChanges()

@@ -29,7 +29,7 @@ namespace Dalvirex.Communications
     {
         // - data members
         private CommandResponse rsp;
-        private static SerialPortManager serialPortManager;
+        private SerialPortManager serialPortManager;
         private readonly object modemLock = new object();
         private SemaphoreSlim signal = new SemaphoreSlim(0, 1);
 
@@ -80,6 +80,9 @@ namespace Dalvirex.Communications
             // ResponseToken is one shared field, so replies are matched against the token of the
             // latest SendCommand.
             ResponseToken = token;
+            // A reply that came after its command timed out, or unasked, is dropped here so that
+            // it is not handed back for this command.
+            signal.Wait(0);
 
             var task = new Task<CommandResponse>(() => WaitForResponse(timeout));
             task.Start();
@@ -93,6 +96,8 @@ namespace Dalvirex.Communications
         public async Task<CommandResponse> SendCommand(byte[] stream, string token = "OK", int timeout = 3000)
         {
             ResponseToken = token;
+            // As above, a late or unasked reply is dropped.
+            signal.Wait(0);
 
             var task = new Task<CommandResponse>(() => WaitForResponse(timeout));
             task.Start();

@@ -84,7 +84,7 @@ namespace Dalvirex.Communications
             // array.
             bytesToRead = s.BytesToRead;
             data = new byte[bytesToRead];
-            s.Read(data, 0, bytesToRead);
+            Array.Resize(ref data, s.Read(data, 0, bytesToRead));
             enqueueRxPacketCallback?.Invoke(data);
         }
 
