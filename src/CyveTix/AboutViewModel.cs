@@ -15,17 +15,17 @@ namespace CyveTix
         {
             DisplayName = "About CyveTix";
             // This is the executable that was launched, not the assembly holding this class.
-            var executingAssembly = Assembly.GetEntryAssembly();
-            Version = executingAssembly.GetName().Version.ToString();
-            assemblyName = executingAssembly.GetName().Name;
+            var entryAssembly = Assembly.GetEntryAssembly();
+            Version = entryAssembly.GetName().Version.ToString();
+            assemblyName = entryAssembly.GetName().Name;
             // FileVersion repeats the assembly version rather than reading
             // AssemblyFileVersionAttribute, so both show the same value.
             FileVersion = Version;
-            var copyrightInfo = executingAssembly.GetCustomAttribute<AssemblyCopyrightAttribute>();
+            var copyrightInfo = entryAssembly.GetCustomAttribute<AssemblyCopyrightAttribute>();
             Copyright = copyrightInfo.Copyright + ", All Rights Reserved";
-            var descInfo = executingAssembly.GetCustomAttribute<AssemblyDescriptionAttribute>();
+            var descInfo = entryAssembly.GetCustomAttribute<AssemblyDescriptionAttribute>();
             Description = descInfo.Description;
-            var companyInfo = executingAssembly.GetCustomAttribute<AssemblyCompanyAttribute>();
+            var companyInfo = entryAssembly.GetCustomAttribute<AssemblyCompanyAttribute>();
             Company = companyInfo.Company;
             HyperlinkText = "www.vendor.example";
             Hyperlink = "http://www.vendor.example";
