@@ -168,14 +168,14 @@ namespace Dalvirex.AtCommandManager
             {
                 s = s.Remove(i);
                 s = s.TrimEnd('\r');
-                foreach (string piece1 in s.Split('\r'))
+                foreach (string line in s.Split('\r'))
                 {
-                    string[] piece2 = piece1.Split('=');
-                    if (piece2.Length > 1)
+                    string[] keyValue = line.Split('=');
+                    if (keyValue.Length > 1)
                     {
-                        piece2[0] = piece2[0].Trim();
-                        piece2[1] = piece2[1].Trim();
-                        d.Add(piece2[0], piece2[1]);
+                        keyValue[0] = keyValue[0].Trim();
+                        keyValue[1] = keyValue[1].Trim();
+                        d.Add(keyValue[0], keyValue[1]);
                     }
                 }
             }
@@ -283,8 +283,7 @@ namespace Dalvirex.AtCommandManager
                             if (incompleteResponseTimer != null)
                                 incompleteResponseTimer.Stop();
 
-                            var temp = rxBytes.ToArray();
-                            var line = Encoding.ASCII.GetString(temp);
+                            var line = Encoding.ASCII.GetString(rxBytes.ToArray());
                             // The string index equals the byte index because ASCII decoding gives
                             // one char per byte. A CR at position 0, an empty line, is consumed
                             // without appending. Example: "AT\r\nOK\r\n" appends "AT\r" and then
@@ -323,8 +322,7 @@ namespace Dalvirex.AtCommandManager
                                 // the CR branch it replaces rsp.response with the whole buffer,
                                 // and it removes bytes only through the last '>', so later bytes
                                 // stay.
-                                var temp = rxBytes.ToArray();
-                                rsp.response = Encoding.ASCII.GetString(temp);
+                                rsp.response = Encoding.ASCII.GetString(rxBytes.ToArray());
                                 streamState = ParseStreamState.kSearchForToken;
                                 // Note: Special condition, that remove to the prompt char
                                 index = rxBytes.LastIndexOf(0x3e);
